@@ -2,7 +2,6 @@ using System.Net.Mime;
 using System.Reflection;
 using System.Threading.RateLimiting;
 using Amazon.S3;
-using MassTransit;
 using Microsoft.AspNetCore;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
@@ -18,6 +17,7 @@ using Microsoft.OpenApi.Models;
 using telmeRex.ServicePlatform.Auth;
 using telmeRex.ServicePlatform.Exceptions;
 using telmeRex.ServicePlatform.Filters;
+using telmeRex.ServicePlatform.Messaging;
 using telmeRex.ServicePlatform.Metric;
 using telmeRex.ServicePlatform.Metric.Middleware;
 using telmeRex.ServicePlatform.Models;
@@ -30,8 +30,6 @@ using telmeRex.ServicePlatform.RateLimiting.Models;
 using telmeRex.ServicePlatform.RateLimiting.Service;
 using telmeRex.ServicePlatform.S3.Models;
 using telmeRex.ServicePlatform.S3.Service;
-using telmeRex.ServicePlatform.Swagger.Models;
-using telmeRex.ServicePlatform.TreadPool.Models;
 using telmeRex.ServicePlatform.Utils;
 using OpenTelemetry.Exporter;
 using OpenTelemetry.Metrics;
@@ -151,7 +149,7 @@ public static class ServiceCollectionExtensions
         return services;
     }
     /// <summary>
-    /// Регистрирует MassTransit с интеграцией RabbitMQ, настраивая хост, ретраи и инструментацию.
+    /// Регистрирует обмен сообщениями через RabbitMQ (Wolverine, формат MassTransit), настраивая хост, ретраи и consumers.
     /// </summary>
     /// <param name="services">Коллекция сервисов DI.</param>
     /// <param name="configuration">Конфигурация приложения.</param>
@@ -160,39 +158,9 @@ public static class ServiceCollectionExtensions
     public static IServiceCollection AddRabbitMq(
     this IServiceCollection services,
     IConfiguration configuration,
-    Action<IBusRegistrationConfigurator>? configureConsumers = null)
+    Action<IRabbitMqBusConfigurator>? configureConsumers = null)
     {
-        services.AddMassTransit(x =>
-        {
-            x.UsingRabbitMq((context, cfg) =>
-            {
-                // A missing VHost falls back to the root vhost "/". A missing Host is passed
-                // through as null.
-                cfg.Host(configuration["RabbitMQ:Host"], configuration["RabbitMQ:VHost"] ?? "/", h =>
-                {
-                    h.Username(configuration["RabbitMQ:Username"]);
-                    h.Password(configuration["RabbitMQ:Password"]);
-                });
-                // The instrumentation name comes from configuration, unlike the OpenTelemetry
-                // meter, which uses the entry assembly name.
-                cfg.UseInstrumentation(_ => { }, ApplicationServiceName.FromConfiguration(configuration).KebabCase);
-                cfg.UseMessageRetry(r =>
-                {
-                    // RetriesLimit defaults to 0 when it is missing. Intervals grow linearly: with
-                    // the defaults the waits are 5s, 15s, 25s and so on.
-                    r.Incremental(
-                        retryLimit: configuration.GetValue<int>("RabbitMQ:RetriesLimit"),
-                        initialInterval: configuration.GetValue("RabbitMQ:InitialInterval", TimeSpan.FromSeconds(5)),
-                        intervalIncrement: configuration.GetValue("RabbitMQ:IntervalIncrement", TimeSpan.FromSeconds(10)));
-                });
-                // Endpoints are built from consumers registered on x. The configureConsumers call
-                // below still runs inside the AddMassTransit delegate, so its registrations are
-                // seen.
-                cfg.ConfigureEndpoints(context);
-            });
-
-            configureConsumers?.Invoke(x);
-        });
+        WolverineRabbitMqSetup.Configure(services, configuration, configureConsumers);
 
         // Предоставляем MessageBus для публикации
         services.AddScoped<IMessageBus, MessageBus>();

@@ -107,13 +107,3 @@ public class DeadLetterReprocessor : BackgroundService
             messages.Count);
     }
 }
-
-/// <summary>
-/// Defaults used when configuration gives no value: poll every 30 seconds and take up to 50 rows
-/// per cycle.
-/// </summary>
-public class DeadLetterReprocessorOptions
-{
-    public int PollingIntervalSeconds { get; set; } = 30;
-    public int BatchSize { get; set; } = 50;
-}

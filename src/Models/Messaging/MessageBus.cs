@@ -6,6 +6,7 @@
 using telmeRex.ServicePlatform.Interfaces;
 using telmeRex.ServicePlatform.Messaging;
 using IWolverineBus = Wolverine.IMessageBus;
+using MassTransit;
 
 namespace telmeRex.ServicePlatform.Models.Messaging;
 
@@ -48,4 +49,10 @@ public class MessageBus : IMessageBus
         var endpoint = _bus.EndpointFor(DefaultQueue);
         await endpoint.SendAsync(message);
     }
+
+    // The Wolverine transport declares no reply queues (see WolverineRabbitMqSetup) and consumers
+    // return no response, so request/response is not available on this bus.
+    public Task<Response<TResponse>> Request<TRequest, TResponse>(TRequest request, CancellationToken cancellationToken = default)
+        where TRequest : class where TResponse : class =>
+        throw new NotSupportedException("Request/response is not supported by the Wolverine RabbitMQ transport.");
 }

@@ -50,6 +50,6 @@ public abstract class PlatformControllerBase : ControllerBase
     /// </summary>
     [NonAction]
     private ObjectResult ExtendedErrorResult(int statusCode, string? extendedCode, string? message = default) => 
-        StatusCode(statusCode, new Result(message: message, extendedCode: extendedCode, code: statusCode));
+        StatusCode(statusCode, new Result(message: message, extendedCode: extendedCode, statusCode: statusCode));
     #endregion
 }
