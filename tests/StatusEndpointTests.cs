@@ -1,0 +1,19 @@
+using System.Net;
+using System.Net.Http.Json;
+using Microsoft.AspNetCore.Mvc.Testing;
+using telmeRex.ServicePlatform.Models.Shared;
+
+namespace telmeRex.ServicePlatform.Tests;
+
+public class StatusEndpointTests(WebApplicationFactory<Program> factory) : IClassFixture<WebApplicationFactory<Program>>
+{
+    [Fact]
+    public async Task Status_answers_the_build_metadata()
+    {
+        var response = await factory.CreateClient().GetAsync("/status");
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        var metadata = await response.Content.ReadFromJsonAsync<StatusMetadata>();
+        Assert.Equal("Unknown", metadata!.GitCommitHash);
+    }
+}
