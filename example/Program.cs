@@ -9,7 +9,7 @@ builder.Services.AddControllers(options =>
     options.Filters.Add<ActionResultFormatFilter>();
     options.Filters.Add<ExceptionResultFilter>();
 }).ConfigureApiOptions();
-builder.Services.AddSwagger("Example");
+builder.Services.AddSwagger("Example", includeXmlComments: false);
 
 var app = builder.Build();
 
