@@ -23,10 +23,13 @@ public class WorkerSettingRepository<Context>(Context context) : IWorkerSettingR
 
     public async Task UpdateAsync(WorkerSetting setting, CancellationToken cancellationToken)
     {
-        // Issues one UPDATE by Id that writes only LastStartTime and Status, bypassing the change
-        // tracker; other changed properties are ignored and an unknown Id updates nothing.
+        // Issues one UPDATE by Id that writes Status, IsEnabled, CronPeriodInterval and
+        // LastStartTime, bypassing the change tracker; Name is not written and an unknown Id
+        // updates nothing.
         await context.Set<WorkerSetting>().Where(w => w.Id == setting.Id)
             .ExecuteUpdateAsync(p => p
+                    .SetProperty(p => p.IsEnabled, setting.IsEnabled)
+                    .SetProperty(p => p.CronPeriodInterval, setting.CronPeriodInterval)
                     .SetProperty(p => p.LastStartTime, setting.LastStartTime)
                     .SetProperty(p => p.Status, setting.Status), 
                 cancellationToken);
