@@ -1,5 +1,10 @@
 // The library's one example host: a service built on the platform, with settings for this machine only.
+using Example.Notes;
+using Microsoft.EntityFrameworkCore;
+using telmeRex.ServicePlatform.Data;
 using telmeRex.ServicePlatform.Extensions;
+using telmeRex.ServicePlatform.Interfaces;
+using telmeRex.ServicePlatform.Models.Infrastructure.Repositories;
 
 var builder = WebApplication.CreateBuilder(args);
 
@@ -10,8 +15,21 @@ builder.Services.AddControllers(options =>
     options.Filters.Add<ExceptionResultFilter>();
 }).ConfigureApiOptions();
 builder.Services.AddSwagger("Example", includeXmlComments: false);
+builder.Services.AddPlatformOpenTelemetry(builder.Configuration);
+
+builder.Services.AddDbContext<ExampleDbContext>(options =>
+    options.UseNpgsql(builder.Configuration.GetConnectionString("Example")).UseSnakeCaseNamingConvention());
+builder.Services.AddAtomicDbAccess<ExampleDbContext>();
+builder.Services.AddScoped<NoteRepository>();
+builder.Services.AddScoped<IWorkerSettingRepository, WorkerSettingRepository<ExampleDbContext>>();
+builder.Services.AddHostedService<NotesReportWorker>();
+builder.Services.AddHostedService<NotesCleanupService>();
 
 var app = builder.Build();
+
+// The plainest schema: the tables are created from the model when the database is new.
+using (var scope = app.Services.CreateScope())
+    scope.ServiceProvider.GetRequiredService<ExampleDbContext>().Database.EnsureCreated();
 
 app.UseSwagger();
 app.UseSwaggerUI();

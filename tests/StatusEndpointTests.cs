@@ -5,7 +5,8 @@ using telmeRex.ServicePlatform.Models.Shared;
 
 namespace telmeRex.ServicePlatform.Tests;
 
-public class StatusEndpointTests(WebApplicationFactory<Program> factory) : IClassFixture<WebApplicationFactory<Program>>
+[Collection(ExampleHost.Name)]
+public class StatusEndpointTests(WebApplicationFactory<Program> factory)
 {
     [Fact]
     public async Task Status_answers_the_build_metadata()
