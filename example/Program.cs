@@ -1,9 +1,12 @@
 // The library's one example host: a service built on the platform, with settings for this machine only.
 using Example.Notes;
+using JasperFx;
+using JasperFx.CodeGeneration.Model;
 using Microsoft.EntityFrameworkCore;
 using telmeRex.ServicePlatform.Data;
 using telmeRex.ServicePlatform.Extensions;
 using telmeRex.ServicePlatform.Interfaces;
+using telmeRex.ServicePlatform.Messaging;
 using telmeRex.ServicePlatform.Models.Infrastructure.Repositories;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -25,6 +28,12 @@ builder.Services.AddScoped<IWorkerSettingRepository, WorkerSettingRepository<Exa
 builder.Services.AddHostedService<NotesReportWorker>();
 builder.Services.AddHostedService<NotesCleanupService>();
 
+// The consumer's DbContext comes from a factory, which Wolverine 6 resolves only when service location is allowed.
+builder.Services.AddRabbitMq(builder.Configuration, bus => bus.AddConsumer<NoteAddedConsumer>(consumer =>
+    consumer.ConfigureWolverine = wolverine => wolverine.ServiceLocationPolicy = ServiceLocationPolicy.AllowedButWarn));
+builder.Services.AddOutbox<ExampleDbContext>(builder.Configuration);
+builder.Services.AddScoped<IOutboxInterceptor<NoteAdded>, NoteAddedInterceptor>();
+
 var app = builder.Build();
 
 // The plainest schema: the tables are created from the model when the database is new.
@@ -35,7 +44,9 @@ app.UseSwagger();
 app.UseSwaggerUI();
 app.MapControllers();
 app.MapStatusEndpoint();
+app.MapHealthChecks("/healthcheck");
 
-app.Run();
+// "dotnet run -- codegen write" writes the Wolverine handler code that the service loads at run time.
+await app.RunJasperFxCommands(args);
 
 public partial class Program;

@@ -11,7 +11,7 @@ using telmeRex.ServicePlatform.OpenTelemetry;
 namespace telmeRex.ServicePlatform.Tests;
 
 [Collection(ExampleHost.Name)]
-public class BackgroundServiceTests(WebApplicationFactory<Program> factory)
+public class BackgroundServiceTests(ExampleFactory factory)
 {
     [Fact]
     public async Task Cleanup_service_deletes_old_notes_in_a_tick_activity()

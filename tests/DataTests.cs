@@ -16,7 +16,7 @@ using telmeRex.ServicePlatform.Worker;
 namespace telmeRex.ServicePlatform.Tests;
 
 [Collection(ExampleHost.Name)]
-public class DataTests(WebApplicationFactory<Program> factory)
+public class DataTests(ExampleFactory factory)
 {
     private readonly string _prefix = $"t{Guid.NewGuid():N}-";
 

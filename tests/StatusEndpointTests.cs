@@ -6,7 +6,7 @@ using telmeRex.ServicePlatform.Models.Shared;
 namespace telmeRex.ServicePlatform.Tests;
 
 [Collection(ExampleHost.Name)]
-public class StatusEndpointTests(WebApplicationFactory<Program> factory)
+public class StatusEndpointTests(ExampleFactory factory)
 {
     [Fact]
     public async Task Status_answers_the_build_metadata()

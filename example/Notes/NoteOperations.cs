@@ -16,6 +16,8 @@ public class AddNote : IAddNote, IDbOperation<ExampleDbContext, AddNoteParams, G
 
         var note = new Note { Id = Guid.NewGuid(), Title = @params.Title, Priority = @params.Priority, CreatedAtUtc = DateTime.UtcNow };
         context.Notes.Add(note);
+        // Saved in the same SaveChanges as the note, and published later by the outbox processor.
+        context.EnqueueMessage(new NoteAdded { Id = note.Id, Title = note.Title });
         return Task.FromResult(note.Id);
     }
 }

@@ -159,9 +159,10 @@ internal static class WolverineRabbitMqSetup
         for (var i = firstWolverineService; i < services.Count; i++)
         {
             var descriptor = services[i];
-            // Only unkeyed IHostedService descriptors in wolverine's range are replaced; keyed
-            // ones and other service types stay as they are.
-            if (descriptor.ServiceType != typeof(IHostedService) || descriptor.IsKeyedService)
+            // Only the first unkeyed IHostedService descriptor in wolverine's range, its runtime,
+            // is replaced; keyed ones, later ones (Wolverine 6 adds a heartbeat service) and other
+            // service types stay as they are.
+            if (descriptor.ServiceType != typeof(IHostedService) || descriptor.IsKeyedService || wolverineServices == 1)
             {
                 continue;
             }
@@ -177,8 +178,8 @@ internal static class WolverineRabbitMqSetup
             wolverineServices++;
         }
 
-        // Zero or several matches mean AddWolverine's registrations are laid out differently from
-        // what this wrapping relies on, so configuration fails here.
+        // No match means AddWolverine's registrations are laid out differently from what this
+        // wrapping relies on, so configuration fails here.
         if (wolverineServices != 1)
         {
             throw new InvalidOperationException(
