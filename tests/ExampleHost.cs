@@ -31,7 +31,7 @@ public class ExampleFactory : WebApplicationFactory<Program>
     public readonly ConcurrentQueue<(DateTime At, string Category, string Text)> Logs = new();
 
     protected override void ConfigureWebHost(IWebHostBuilder builder) =>
-        builder.ConfigureLogging(logging => logging.AddProvider(new Collector(this))).ConfigureTestServices(services =>
+        builder.ConfigureLogging(logging => logging.AddProvider(new Collector(this)).AddFilter<Collector>("Example", LogLevel.Trace)).ConfigureTestServices(services =>
             // Under the test runner the entry assembly is the runner's, not the one with the generated handlers.
             services.ConfigureWolverine(options => options.ApplicationAssembly = typeof(Program).Assembly));
 
