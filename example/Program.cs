@@ -7,9 +7,11 @@ using telmeRex.ServicePlatform.Data;
 using telmeRex.ServicePlatform.Extensions;
 using telmeRex.ServicePlatform.Interfaces;
 using telmeRex.ServicePlatform.Messaging;
+using telmeRex.ServicePlatform.Vault;
 using telmeRex.ServicePlatform.Models.Infrastructure.Repositories;
 
 var builder = WebApplication.CreateBuilder(args);
+builder.Configuration.AddVaultConfiguration(typeof(Program).Assembly);
 
 builder.Services.AddStatusMetadata();
 builder.Services.AddControllers(options =>
@@ -33,6 +35,9 @@ builder.Services.AddRabbitMq(builder.Configuration, bus => bus.AddConsumer<NoteA
     consumer.ConfigureWolverine = wolverine => wolverine.ServiceLocationPolicy = ServiceLocationPolicy.AllowedButWarn));
 builder.Services.AddOutbox<ExampleDbContext>(builder.Configuration);
 builder.Services.AddScoped<IOutboxInterceptor<NoteAdded>, NoteAddedInterceptor>();
+builder.Services.AddSlack(builder.Configuration);
+builder.Services.AddS3(builder.Configuration);
+builder.Services.AddRedisRateLimiter(builder.Configuration);
 
 var app = builder.Build();
 

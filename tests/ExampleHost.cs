@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Stubs;
 using Wolverine;
 
 namespace telmeRex.ServicePlatform.Tests;
@@ -29,6 +30,17 @@ public class ExampleHost : ICollectionFixture<ExampleFactory>
 public class ExampleFactory : WebApplicationFactory<Program>
 {
     public readonly ConcurrentQueue<(DateTime At, string Category, string Text)> Logs = new();
+
+    // The example's launch settings and its outside servers that stand-ins replace, as a developer runs them.
+    public ExampleFactory()
+    {
+        Environment.SetEnvironmentVariable("ASPNETCORE_ENVIRONMENT", "Development");
+        Environment.SetEnvironmentVariable("VAULT_ADDRESS", VaultStub.Url);
+        Environment.SetEnvironmentVariable("VAULT_ROLE_ID", "example-role");
+        Environment.SetEnvironmentVariable("VAULT_SECRET_ID", "example-secret");
+        VaultStub.Create([]).StartAsync().GetAwaiter().GetResult();
+        SlackWebhookStub.Create([]).StartAsync().GetAwaiter().GetResult();
+    }
 
     protected override void ConfigureWebHost(IWebHostBuilder builder) =>
         builder.ConfigureLogging(logging => logging.AddProvider(new Collector(this)).AddFilter<Collector>("Example", LogLevel.Trace)).ConfigureTestServices(services =>

@@ -2,6 +2,7 @@ using Microsoft.Extensions.Configuration;
 using System;
 using System.Reflection;
 using telmeRex.ServicePlatform.Exceptions;
+using telmeRex.ServicePlatform.Logging;
 using telmeRex.ServicePlatform.Utils;
 
 namespace telmeRex.ServicePlatform.Vault;
@@ -28,7 +29,11 @@ public static class ServiceCollectionExtensions
         Assembly? assembly)
     {
         // Checked before the blank test, so only the exact, case-sensitive "Local" skips Vault.
-        if (environmentName == LocalEnvironmentName) return builder;
+        if (environmentName == LocalEnvironmentName)
+        {
+            new Serilog.Extensions.Logging.SerilogLoggerFactory(Serilog.Log.Logger).CreateLogger(typeof(ServiceCollectionExtensions).FullName!).VaultDisabled();
+            return builder;
+        }
         if (string.IsNullOrWhiteSpace(environmentName))
         {
             throw new InvalidOperationException(
