@@ -1,10 +1,13 @@
 // The library's one example host: a service built on the platform, with settings for this machine only.
+using Example.Account;
 using Example.Notes;
 using JasperFx;
 using JasperFx.CodeGeneration.Model;
 using Microsoft.EntityFrameworkCore;
 using telmeRex.ServicePlatform.Data;
 using telmeRex.ServicePlatform.Extensions;
+using telmeRex.ServicePlatform.Header.Middleware;
+using telmeRex.ServicePlatform.Header.Service;
 using telmeRex.ServicePlatform.Interfaces;
 using telmeRex.ServicePlatform.Messaging;
 using telmeRex.ServicePlatform.Vault;
@@ -19,8 +22,15 @@ builder.Services.AddControllers(options =>
     options.Filters.Add<ActionResultFormatFilter>();
     options.Filters.Add<ExceptionResultFilter>();
 }).ConfigureApiOptions();
-builder.Services.AddSwagger("Example", includeXmlComments: false);
+builder.Services.AddSwagger("Example", includeXmlComments: false, useBasicAuth: true);
 builder.Services.AddPlatformOpenTelemetry(builder.Configuration);
+builder.Services.AddHttpContextAccessor();
+builder.Services.AddJwtAuthentication(builder.Configuration, useBasicAuth: true);
+builder.Services.AddScoped<ICustomHeaderAccessor, CustomHeaderAccessor>();
+builder.Services.AddAuthProvider(builder.Configuration);
+builder.Services.AddServiceHttpClientWithS2S<IServiceApiCore, ApiCoreClient>("ApiCore");
+builder.Services.AddServiceHttpClient<ITerminalApiCore, ApiCoreClient>("ApiCoreTerminal").AddHttpBasicHandler();
+builder.Services.AddRateLimiter(builder.Configuration, [new AccountPolicy()]);
 
 builder.Services.AddDbContext<ExampleDbContext>(options =>
     options.UseNpgsql(builder.Configuration.GetConnectionString("Example")).UseSnakeCaseNamingConvention());
@@ -45,6 +55,11 @@ var app = builder.Build();
 using (var scope = app.Services.CreateScope())
     scope.ServiceProvider.GetRequiredService<ExampleDbContext>().Database.EnsureCreated();
 
+app.UsePlatformHttpMetrics();
+app.UseMiddleware<CheckHeadersMiddleware>();
+app.UseRateLimiter();
+app.UseAuthentication();
+app.UseAuthorization();
 app.UseSwagger();
 app.UseSwaggerUI();
 app.MapControllers();

@@ -40,6 +40,7 @@ public class ExampleFactory : WebApplicationFactory<Program>
         Environment.SetEnvironmentVariable("VAULT_SECRET_ID", "example-secret");
         VaultStub.Create([]).StartAsync().GetAwaiter().GetResult();
         SlackWebhookStub.Create([]).StartAsync().GetAwaiter().GetResult();
+        AuthServiceStub.Create([]).StartAsync().GetAwaiter().GetResult();
     }
 
     protected override void ConfigureWebHost(IWebHostBuilder builder) =>

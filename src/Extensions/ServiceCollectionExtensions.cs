@@ -321,10 +321,8 @@ public static class ServiceCollectionExtensions
                 }
             };
 
-            options.Events = new JwtBearerEvents
-            {
-                OnChallenge = JwtBearerEventsExtension.GetChallengeResponse()
-            };
+            // The platform's 401 body, and the token lifetime check when RefreshTokenAuthIsActive.
+            JwtBearerEventsExtension.SetEvents(options, configuration);
         });
 
         if (useBasicAuth)
