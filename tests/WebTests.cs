@@ -6,7 +6,15 @@ using System.Security.Claims;
 using System.Text;
 using System.Text.Json;
 using Example.Account;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Abstractions;
+using Microsoft.AspNetCore.Mvc.Filters;
+using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging.Abstractions;
+using telmeRex.ServicePlatform.Exceptions;
+using telmeRex.ServicePlatform.Models.Shared;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.IdentityModel.Tokens;
 using telmeRex.ServicePlatform.Extensions;
@@ -92,6 +100,24 @@ public class WebTests(ExampleFactory factory)
         var broken = await client.PostAsync("/notes", new StringContent("""{"title":""", Encoding.UTF8, "application/json"));
         Assert.Equal(HttpStatusCode.BadRequest, broken.StatusCode);
         Assert.Equal("One or more validation errors occurred.", (await Json(broken)).GetProperty("message").GetString());
+    }
+
+    [Theory]
+    [InlineData(403, "denied")]
+    [InlineData(500, "Произошла непредвиденная ошибка. Попробуйте выполнить действие позже или обратитесь в поддержку")]
+    public void Exception_filter_maps_each_kind_of_exception_to_its_status(int status, string message)
+    {
+        Exception exception = status switch
+        {
+            403 => new AccessDeniedException("denied"),
+            _ => new NotFoundException("kept from the client")
+        };
+        var context = new ExceptionContext(new ActionContext(new DefaultHttpContext(), new RouteData(), new ActionDescriptor()), []) { Exception = exception };
+
+        new ExceptionResultFilter(NullLogger<ExceptionResultFilter>.Instance).OnException(context);
+
+        Assert.Equal(status, context.HttpContext.Response.StatusCode);
+        Assert.Equal(message, Assert.IsType<ApiResult>(Assert.IsType<JsonResult>(context.Result).Value).Message);
     }
 
     [Fact]
