@@ -160,9 +160,9 @@ internal static class WolverineRabbitMqSetup
         {
             var descriptor = services[i];
             // Only the first unkeyed IHostedService descriptor in wolverine's range, its runtime,
-            // is replaced; keyed ones, later ones (Wolverine 6 adds a heartbeat service) and other
-            // service types stay as they are.
-            if (descriptor.ServiceType != typeof(IHostedService) || descriptor.IsKeyedService || wolverineServices == 1)
+            // is replaced (the loop stops there); keyed ones, later ones (Wolverine 6 adds a
+            // heartbeat service) and other service types stay as they are.
+            if (descriptor.ServiceType != typeof(IHostedService) || descriptor.IsKeyedService)
             {
                 continue;
             }
@@ -176,6 +176,7 @@ internal static class WolverineRabbitMqSetup
                 provider.GetRequiredService<ILogger<DeferredWolverineStart>>(),
                 provider.GetRequiredService<WolverineReadiness>()));
             wolverineServices++;
+            break;
         }
 
         // No match means AddWolverine's registrations are laid out differently from what this
