@@ -38,12 +38,10 @@ public class BackgroundServiceTests(ExampleFactory factory)
     [Fact]
     public async Task Services_go_on_after_an_exception_and_need_their_section()
     {
-        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
-        {
-            ["BackgroundServices:FlakyService:Interval"] = "00:00:00.05",
-            ["BackgroundServices:FlakyService:ServiceConfig:FailFirst"] = "true",
-            ["BackgroundServices:PlainFlakyService:Interval"] = "00:00:00.05",
-        }).Build();
+        var configuration = ExampleHost.Settings(
+            ("BackgroundServices:FlakyService:Interval", "00:00:00.05"),
+            ("BackgroundServices:FlakyService:ServiceConfig:FailFirst", "true"),
+            ("BackgroundServices:PlainFlakyService:Interval", "00:00:00.05"));
         var scopes = factory.Services.GetRequiredService<IServiceScopeFactory>();
         var telemetry = factory.Services.GetRequiredService<PlatformTelemetry>();
         var flaky = new FlakyService(configuration, telemetry, scopes);
@@ -55,11 +53,10 @@ public class BackgroundServiceTests(ExampleFactory factory)
         await flaky.StopAsync(default);
         await plain.StopAsync(default);
 
-        var missing = Assert.Throws<NoBaseConfigForServiceException>(() => new PlainFlakyService(new ConfigurationBuilder().Build(), scopes));
+        var missing = Assert.Throws<NoBaseConfigForServiceException>(() => new PlainFlakyService(ExampleHost.Settings(), scopes));
         Assert.Equal("No config for PlainFlakyService", missing.Message);
         Assert.Throws<NoSpecificServiceConfigException>(() =>
-            new FlakyService(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
-                { ["BackgroundServices:FlakyService:Interval"] = "00:00:01" }).Build(), telemetry, scopes));
+            new FlakyService(ExampleHost.Settings(("BackgroundServices:FlakyService:Interval", "00:00:01")), telemetry, scopes));
     }
 
     private static ActivityListener Listen(PlatformTelemetry telemetry, List<string> names)

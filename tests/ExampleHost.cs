@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Stubs;
@@ -14,6 +15,10 @@ namespace telmeRex.ServicePlatform.Tests;
 public class ExampleHost : ICollectionFixture<ExampleFactory>
 {
     public const string Name = "example host";
+
+    // Configuration made of the given keys and values only.
+    public static IConfiguration Settings(params (string Key, string Value)[] settings) =>
+        new ConfigurationBuilder().AddInMemoryCollection(settings.Select(s => KeyValuePair.Create(s.Key, (string?)s.Value))).Build();
 
     // Polls until the condition holds, or fails after twenty seconds.
     public static async Task WaitFor(Func<Task<bool>> condition)

@@ -84,7 +84,7 @@ public class MessagingTests(ExampleFactory factory)
     [Fact]
     public void Missing_host_is_refused_at_registration()
     {
-        var error = Assert.Throws<InvalidOperationException>(() => new ServiceCollection().AddRabbitMq(new ConfigurationBuilder().Build()));
+        var error = Assert.Throws<InvalidOperationException>(() => new ServiceCollection().AddRabbitMq(ExampleHost.Settings()));
         Assert.Equal("RabbitMQ:Host config is missing", error.Message);
     }
 }

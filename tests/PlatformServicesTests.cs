@@ -12,14 +12,13 @@ using telmeRex.ServicePlatform.Extensions;
 using telmeRex.ServicePlatform.RateLimiting.Service;
 using telmeRex.ServicePlatform.Vault;
 
+using static telmeRex.ServicePlatform.Tests.ExampleHost;
+
 namespace telmeRex.ServicePlatform.Tests;
 
 [Collection(ExampleHost.Name)]
 public class PlatformServicesTests(ExampleFactory factory)
 {
-    private static IConfiguration Settings(params (string Key, string Value)[] settings) =>
-        new ConfigurationBuilder().AddInMemoryCollection(settings.Select(s => KeyValuePair.Create(s.Key, (string?)s.Value))).Build();
-
     [Fact]
     public void Vault_secrets_of_both_layers_reach_the_configuration()
     {

@@ -19,14 +19,13 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.IdentityModel.Tokens;
 using telmeRex.ServicePlatform.Extensions;
 
+using static telmeRex.ServicePlatform.Tests.ExampleHost;
+
 namespace telmeRex.ServicePlatform.Tests;
 
 [Collection(ExampleHost.Name)]
 public class WebTests(ExampleFactory factory)
 {
-    private static IConfiguration Settings(params (string Key, string Value)[] settings) =>
-        new ConfigurationBuilder().AddInMemoryCollection(settings.Select(s => KeyValuePair.Create(s.Key, (string?)s.Value))).Build();
-
     private static async Task<JsonElement> Json(HttpResponseMessage response) =>
         JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
 
@@ -36,6 +35,9 @@ public class WebTests(ExampleFactory factory)
         var credentials = new SigningCredentials(new SymmetricSecurityKey(Encoding.ASCII.GetBytes(key)), SecurityAlgorithms.HmacSha256);
         return new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken("telmeRex.example", "http://localhost:5080/", claims, expires.AddHours(-2), expires, credentials));
     }
+
+    private static AuthenticationHeaderValue Basic(string credentials) =>
+        new("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(credentials)));
 
     private async Task<HttpResponseMessage> Get(string path, AuthenticationHeaderValue? authorization = null)
     {
@@ -68,11 +70,11 @@ public class WebTests(ExampleFactory factory)
     [Fact]
     public async Task Basic_credentials_are_checked_by_the_auth_service()
     {
-        var user = await Get("/account/terminal", new("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("operator:operator-pass"))));
+        var user = await Get("/account/terminal", Basic("operator:operator-pass"));
         var details = (await Json(user)).GetProperty("details");
         Assert.Equal(("operator", 7, true), (details.GetProperty("name").GetString(), details.GetProperty("id").GetInt32(), details.GetProperty("isOperator").GetBoolean()));
 
-        var refused = await Get("/account/terminal", new("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("operator:wrong"))));
+        var refused = await Get("/account/terminal", Basic("operator:wrong"));
         Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
     }
 
@@ -167,8 +169,7 @@ public class WebTests(ExampleFactory factory)
     [Fact]
     public async Task Requests_over_the_policy_limit_get_429()
     {
-        var basic = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("operator:operator-pass")));
-        var first = await Get("/account/terminal-user", basic);
+        var first = await Get("/account/terminal-user", Basic("operator:operator-pass"));
         var statuses = new List<HttpStatusCode> { first.StatusCode };
         while (statuses[^1] != HttpStatusCode.TooManyRequests && statuses.Count <= new AccountPolicy().TokenLimit)
             statuses.Add((await Get("/account/terminal-user")).StatusCode);
