@@ -12,6 +12,10 @@ using telmeRex.ServicePlatform.Interfaces;
 using telmeRex.ServicePlatform.Messaging;
 using telmeRex.ServicePlatform.Vault;
 using telmeRex.ServicePlatform.Models.Infrastructure.Repositories;
+using Serilog;
+
+// The library writes some lines through Serilog's static logger; the host's own logging stays Microsoft's.
+Log.Logger = new LoggerConfiguration().WriteTo.Console().CreateLogger();
 
 var builder = WebApplication.CreateBuilder(args);
 builder.Configuration.AddVaultConfiguration(typeof(Program).Assembly);
