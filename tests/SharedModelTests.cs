@@ -132,8 +132,7 @@ public class SharedModelTests
         Assert.Null(names.BackgroundServicesName);
 
         var fromType = ApplicationServiceName.FromType(typeof(HTTPClient), true);
-        Assert.Equal(("http-client", "background-services-http-client"), (fromType.KebabCase, fromType.BackgroundServicesName));
-        Assert.Null(fromType.PascalCase);
+        Assert.Equal(("HTTPClient", "http-client", "background-services-http-client"), (fromType.PascalCase, fromType.KebabCase, fromType.BackgroundServicesName));
         Assert.True(ApplicationServiceName.PathIndicatesBackgroundServices("C:\\a\\BackgroundServices\\x.dll"));
     }
 

@@ -18,6 +18,7 @@ using telmeRex.ServicePlatform.Models.Shared;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.IdentityModel.Tokens;
 using telmeRex.ServicePlatform.Extensions;
+using telmeRex.ServicePlatform.Metric.Middleware;
 
 using static telmeRex.ServicePlatform.Tests.ExampleHost;
 
@@ -164,6 +165,19 @@ public class WebTests(ExampleFactory factory)
         lock (counted) Assert.Contains(("/status", (object?)200), counted);
         Assert.Equal("OpenTelemetry:Otlp:Endpoint config is missing",
             Assert.Throws<ArgumentException>(() => new ServiceCollection().AddPlatformOpenTelemetry(Settings())).Message);
+    }
+
+    [Fact]
+    public async Task Base_metrics_add_up_execution_time_by_path()
+    {
+        var middleware = new BaseMetricsMiddleware(_ => Task.Delay(50));
+        await middleware.Invoke(new DefaultHttpContext { Request = { Path = "/timed" } });
+        await middleware.Invoke(new DefaultHttpContext { Request = { Path = "/timed" } });
+
+        using var exported = new MemoryStream();
+        await Prometheus.Metrics.DefaultRegistry.CollectAndExportAsTextAsync(exported);
+        var series = Encoding.UTF8.GetString(exported.ToArray()).Split('\n').Where(l => l.StartsWith("service_platform_time_execution{path=\"/timed\"")).ToList();
+        Assert.InRange(double.Parse(Assert.Single(series).Split(' ')[^1], System.Globalization.CultureInfo.InvariantCulture), 90, 10_000);
     }
 
     [Fact]

@@ -100,9 +100,9 @@ public abstract class BaseBackgroundService<T> : BackgroundService where T : cla
                         BackgroundServiceMessages.BackgroundServiceThrowsAnError(logger, _serviceName, ex.GetType().ToString(), ex.ToString());
                     }
                     
-                    // The delay runs even after a failure; cancellation during the delay throws
-                    // out of the loop, so the stop message below is skipped in that case.
-                    await Task.Delay(_currentConfig.Interval, token);
+                    // The delay runs even after a failure; cancellation during the delay ends it
+                    // without throwing, so the loop exits and the stop message below is logged.
+                    await Task.Delay(_currentConfig.Interval, token).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
                 } 
             } 
             
@@ -171,9 +171,9 @@ public abstract class BaseBackgroundService : BackgroundService
                     BackgroundServiceMessages.BackgroundServiceThrowsAnError(logger, _serviceName, ex.GetType().ToString(), ex.ToString());
                 }
                 
-                // Same as the generic version: cancellation here leaves the method without logging
-                // the stop.
-                await Task.Delay(_currentConfig.Interval, token);
+                // Same as the generic version: cancellation here ends the loop and the stop is
+                // logged.
+                await Task.Delay(_currentConfig.Interval, token).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
             }
         }
         

@@ -250,15 +250,15 @@ public static class ServiceCollectionExtensions
                     In = ParameterLocation.Header,
                     Description = "Enter your username and password"
                 });
-                // Basic is added to the same requirement object.
-                securityRequirement.Add(new OpenApiSecurityScheme()
+                // Basic gets a requirement of its own, so either scheme satisfies the document.
+                c.AddSecurityRequirement(new OpenApiSecurityRequirement { { new OpenApiSecurityScheme()
                 {
                     Reference = new OpenApiReference
                     {
                         Type = ReferenceType.SecurityScheme,
                         Id = "Basic"
                     }
-                }, new List<string>());
+                }, new List<string>() } });
             }
 
             c.AddSecurityRequirement(securityRequirement);

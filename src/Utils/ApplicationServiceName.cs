@@ -86,10 +86,10 @@ public static class ApplicationServiceName
             return string.IsNullOrEmpty(type.Namespace) ? simple : $"{type.Namespace}.{simple}";
         }
 
-        // Generic arity is cut before '+' is swapped for '.', so List`1 becomes List and nested
+        // Type arguments are dropped and the generic arity is cut from each nested part as '+' is
+        // swapped for '.', so List`1 becomes List, Outer`1+Inner becomes Outer.Inner and nested
         // types split like namespaces.
-        name = StripGenericArity(name);
-        return name.Replace('+', '.');
+        return string.Join('.', name.Split('[')[0].Split('+').Select(StripGenericArity));
     }
 
     private static string StripGenericArity(string name)
@@ -101,7 +101,6 @@ public static class ApplicationServiceName
     /// <summary>No dot segmentation; acronym stays one PascalCase token.</summary>
     private static ApplicationServiceNames CreateFromSingleIdentifier(string identifier, bool fromBackgroundServicesProject)
     {
-        // PascalCase is left unset here, unlike the dot-qualified path.
         ArgumentException.ThrowIfNullOrWhiteSpace(identifier);
         var pascal = ToPascalSegment(identifier);
         // Only the first character is lowered, so HTTPClient gives hTTPClient.
@@ -111,6 +110,7 @@ public static class ApplicationServiceName
 
         return new ApplicationServiceNames
         {
+            PascalCase = pascal,
             CamelCase = camel,
             KebabCase = kebab,
             BackgroundServicesName = bg

@@ -22,6 +22,7 @@ public class ServiceHttpHandler : DelegatingHandler
         var response = await base.SendAsync(request, token);
         if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
         {
+            response.Dispose();
             authToken = await _dataProvider.Refresh(token);
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", authToken);
             response = await base.SendAsync(request, token);

@@ -82,8 +82,8 @@ public static class ServiceCollectionExtensions
     }
 
     /// <summary>
-    /// JSON file sources are re-added by path and flags instead of reused; all other sources are
-    /// reused as they are.
+    /// JSON file sources are re-added by path and optional flag, without reload-on-change, since the
+    /// configuration is read once; all other sources are reused as they are.
     /// </summary>
     private static IConfiguration BuildTemporaryConfiguration(this IConfigurationBuilder builder)
     {
@@ -98,7 +98,7 @@ public static class ServiceCollectionExtensions
                     newConfigBuilder.AddJsonFile(
                         jsonSource.Path!,
                         jsonSource.Optional,
-                        jsonSource.ReloadOnChange);
+                        reloadOnChange: false);
                     break;
                 default:
                     newConfigBuilder.Add(source);

@@ -14,7 +14,7 @@ namespace telmeRex.ServicePlatform.Metric.Middleware
         public BaseMetricsMiddleware(RequestDelegate next)
         {
             counterStatus = Prometheus.Metrics.CreateCounter("service_platform_status_request", "HTTP service platform", new CounterConfiguration { LabelNames = ["path", "status"] });
-            counterTime = Prometheus.Metrics.CreateCounter("service_platform_time_execution", "HTTP service platform", new CounterConfiguration { LabelNames = ["path", "execution_time"] });
+            counterTime = Prometheus.Metrics.CreateCounter("service_platform_time_execution", "HTTP service platform", new CounterConfiguration { LabelNames = ["path"] });
 
             _next = next;
         }
@@ -27,7 +27,7 @@ namespace telmeRex.ServicePlatform.Metric.Middleware
 
             counterStatus.Labels(httpContext.Request.Path.Value!, httpContext.Response.StatusCode.ToString()).Inc();
             watch.Stop();
-            counterTime.Labels(httpContext.Request.Path.Value!, watch.ElapsedMilliseconds.ToString()).Inc();
+            counterTime.Labels(httpContext.Request.Path.Value!).Inc(watch.ElapsedMilliseconds);
         }
     }
 }
