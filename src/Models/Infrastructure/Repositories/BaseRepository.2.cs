@@ -89,10 +89,10 @@ public abstract class BaseRepository<T> : IRepository<T>
     public async Task<IEnumerable<T>> GetsAsync(Expression<Func<T, bool>>? func,
         CancellationToken cancellationToken = default)
     {
-        // The predicate is passed straight to Where even though the parameter is nullable.
+        // A null predicate returns every record.
         return await _context
             .Set<T>()
-            .Where(func)
+            .Where(func ?? (_ => true))
             .ToListAsync(cancellationToken: cancellationToken);
     }
 

@@ -39,7 +39,6 @@ public class WorkerSettingRepository<Context> : IWorkerSettingRepository
         await _context.Set<WorkerSetting>()
             .Where(e => e.Id == setting.Id)
             .ExecuteUpdateAsync(setters => setters
-                    .SetProperty(p => p.Status, setting.Status)
                     .SetProperty(p => p.IsEnabled, setting.IsEnabled)
                     .SetProperty(p => p.CronPeriodInterval, setting.CronPeriodInterval)
                     .SetProperty(p => p.LastStartTime, setting.LastStartTime)
