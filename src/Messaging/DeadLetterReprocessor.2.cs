@@ -50,8 +50,8 @@ public class DeadLetterReprocessor : BackgroundService
             }
 
             // The delay runs after failures too, so a persistent error is retried only once per
-            // interval. Cancelling during the delay throws out of the loop.
-            await Task.Delay(TimeSpan.FromSeconds(_options.PollingIntervalSeconds), stoppingToken);
+            // interval. Cancelling during the delay ends the loop.
+            await Task.Delay(TimeSpan.FromSeconds(_options.PollingIntervalSeconds), stoppingToken).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
         }
 
         _logger.LogInformation("DeadLetterReprocessor stopped");

@@ -47,11 +47,11 @@ public class DeadLetterReprocessor : BackgroundService
                 _logger.LogError(ex, "Unhandled error during DLQ reprocessing cycle");
             }
 
-            // The delay follows every cycle, failed ones included. A cancellation here or inside a
-            // cycle throws out of ExecuteAsync, skipping the stopped log line.
+            // The delay follows every cycle, failed ones included. A cancellation here ends the
+            // loop and the stopped line is logged; one inside a cycle throws out of ExecuteAsync.
             await Task.Delay(
                 TimeSpan.FromSeconds(_options.PollingIntervalSeconds),
-                stoppingToken);
+                stoppingToken).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
         }
 
         _logger.LogInformation("DeadLetterReprocessor stopped");

@@ -70,7 +70,7 @@ public class OutboxProcessor : BackgroundService
             // BatchSize per interval (50 per 5 s by default).
             await Task.Delay(
                 TimeSpan.FromSeconds(_options.PollingIntervalSeconds),
-                stoppingToken);
+                stoppingToken).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
         }
 
         _logger.LogInformation("OutboxProcessor stopped");

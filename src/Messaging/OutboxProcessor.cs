@@ -62,7 +62,7 @@ public class OutboxProcessor : BackgroundService
 
 			// Runs after every cycle, including a failed one, so errors are retried at the polling
 			// interval rather than in a tight loop.
-			await Task.Delay(TimeSpan.FromSeconds(_options.PollingIntervalSeconds), stoppingToken);
+			await Task.Delay(TimeSpan.FromSeconds(_options.PollingIntervalSeconds), stoppingToken).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
 		}
 
 		_logger.LogInformation("OutboxProcessor stopped");
