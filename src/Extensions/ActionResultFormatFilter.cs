@@ -30,12 +30,12 @@ public class ActionResultFormatFilter : ActionFilterAttribute
                     Value = new ApiResult(statusCodeResult),
                 };
                 break;
-            case ObjectResult onjectResult:
+            case ObjectResult objectResult:
             {
                 // A value that is already an ApiResult is left alone so the envelope is never
                 // nested twice.
-                if (onjectResult.Value is not ApiResult)
-                    onjectResult.Value = new ApiResult(onjectResult);
+                if (objectResult.Value is not ApiResult)
+                    objectResult.Value = new ApiResult(objectResult);
 
                 break;
             }
