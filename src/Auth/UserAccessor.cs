@@ -20,7 +20,7 @@ namespace telmeRex.ServicePlatform.Auth
             // Throws if there is no HttpContext or the claim is missing or not an integer, because
             // int.Parse gets null or bad text.
             return int.Parse(_httpContextAccessor.HttpContext?.User
-                               .FindFirstValue("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier"));
+                               .FindFirstValue(ClaimTypes.NameIdentifier));
         }
 
         public Guid GetUserGuid()
@@ -47,7 +47,7 @@ namespace telmeRex.ServicePlatform.Auth
         {
             // Reads the same nameidentifier claim as GetUserId, here parsed as a GUID, so at most
             // one of the two can succeed for a given principal.
-            return Guid.Parse(_httpContextAccessor.HttpContext?.User.FindFirstValue("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier"));
+            return Guid.Parse(_httpContextAccessor.HttpContext?.User.FindFirstValue(ClaimTypes.NameIdentifier));
         }
 
         // есть ли роль у пользователя
@@ -130,7 +130,7 @@ namespace telmeRex.ServicePlatform.Auth
             if (_httpContextAccessor.HttpContext == null)
                 return null;
                     
-            return _httpContextAccessor.HttpContext?.User.FindFirstValue("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier");
+            return _httpContextAccessor.HttpContext?.User.FindFirstValue(ClaimTypes.NameIdentifier);
         }
     }
 }

@@ -30,7 +30,7 @@ public class ExceptionResultFilter : ExceptionFilterAttribute
         var response = context.HttpContext.Response;
         // Defaults to 500 with a generic message, so the text of unrecognized exceptions never
         // reaches the client.
-        response.StatusCode = 500;
+        response.StatusCode = StatusCodes.Status500InternalServerError;
 
         var errorCode = string.Empty;
         var errorMessage = "Произошла непредвиденная ошибка. Попробуйте выполнить действие позже или обратитесь в поддержку";
@@ -38,7 +38,7 @@ public class ExceptionResultFilter : ExceptionFilterAttribute
 
         if (context.Exception is AccessDeniedException)
         {
-            response.StatusCode = 403;
+            response.StatusCode = StatusCodes.Status403Forbidden;
             // Only known exception types expose their innermost message to the caller.
             errorMessage = context.Exception.GetBaseException().Message;
         }
@@ -52,7 +52,7 @@ public class ExceptionResultFilter : ExceptionFilterAttribute
         }
 
         _logger.LogError(context.Exception,
-            response.StatusCode == 500 ? "Internal Server Error" : ((HttpStatusCode)response.StatusCode).ToString());
+            response.StatusCode == StatusCodes.Status500InternalServerError ? "Internal Server Error" : ((HttpStatusCode)response.StatusCode).ToString());
         context.Result = new JsonResult(new ApiResult(errorMessage, errors, response.StatusCode, errorCode));
         // Clearing the exception marks it handled, so the JsonResult is written instead of the
         // error propagating.

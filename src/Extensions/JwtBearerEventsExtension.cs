@@ -100,7 +100,7 @@ public class JwtBearerEventsExtension
             // WWW-Authenticate reply and conflict with this body.
             context.HandleResponse();
 
-            context.Response.StatusCode = 401;
+            context.Response.StatusCode = StatusCodes.Status401Unauthorized;
             context.Response.ContentType = "application/json";
 
             var json = JsonConvert.SerializeObject(

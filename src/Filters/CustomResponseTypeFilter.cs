@@ -46,9 +46,9 @@ public class CustomResponseTypeFilter : IOperationFilter
             var defaultModel = defaults.ResponseType ?? typeof(ApiResult);
             var defaultSchema = context.SchemaGenerator.GenerateSchema(defaultModel, context.SchemaRepository);
 
-            CheckResponseAndAdd(defaults.Include401, "401", "Authorization error.", operation, defaultSchema);
-            CheckResponseAndAdd(defaults.Include403, "403", "Access to resource is forbidden.", operation, defaultSchema);
-            CheckResponseAndAdd(defaults.Include500, "500", "Internal server error.", operation, defaultSchema);
+            CheckResponseAndAdd(defaults.Include401, PlatformConstants.ErrorCodes.Unauthorized, "Authorization error.", operation, defaultSchema);
+            CheckResponseAndAdd(defaults.Include403, PlatformConstants.ErrorCodes.Forbidden, "Access to resource is forbidden.", operation, defaultSchema);
+            CheckResponseAndAdd(defaults.Include500, PlatformConstants.ErrorCodes.InternalServerError, "Internal server error.", operation, defaultSchema);
         }
 
     }

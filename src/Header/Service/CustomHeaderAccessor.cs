@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Http;
+using telmeRex.ServicePlatform.Header.Models;
 
 namespace telmeRex.ServicePlatform.Header.Service;
 
@@ -33,7 +34,7 @@ public class CustomHeaderAccessor : ICustomHeaderAccessor
             var lowerCaseKey = key.ToLower();
             // The first occurrence of a name wins; later duplicates differing only in case are
             // ignored.
-            if (lowerCaseKey.StartsWith("xxx-nl-") && !HasHeader(lowerCaseKey))
+            if (lowerCaseKey.StartsWith(HeadersConstants.NL) && !HasHeader(lowerCaseKey))
             {
                 // A multi-valued header is stored as its combined StringValues string.
                 headers.Add(lowerCaseKey, value);

@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using telmeRex.ServicePlatform.Models.Shared;
 
@@ -22,7 +23,7 @@ public abstract class PlatformControllerBase : ControllerBase
     /// </summary>
     [NonAction]
     protected ObjectResult NoContent(string? message = default, string? extendedCode = default) =>
-        ExtendedErrorResult(204, extendedCode, message);
+        ExtendedErrorResult(StatusCodes.Status204NoContent, extendedCode, message);
 
     [NonAction]
     protected ObjectResult BadRequest(object? value, string? message = default, string? extendedCode = default) =>
@@ -34,7 +35,7 @@ public abstract class PlatformControllerBase : ControllerBase
 
     [NonAction]
     protected ObjectResult Forbidden(string? message = default, string? extendedCode = default) =>
-        ExtendedErrorResult(403, extendedCode, message);
+        ExtendedErrorResult(StatusCodes.Status403Forbidden, extendedCode, message);
 
     [NonAction]
     protected ObjectResult NotFound(string? message = default, string? extendedCode = default) =>
