@@ -46,9 +46,7 @@ namespace telmeRex.ServicePlatform.Auth
             var result = await response.Content.ReadFromJsonAsync<ApiResult<UserModel>>();
 
             response.EnsureSuccessStatusCode();
-            var content = result?.Details;
-
-            return content;
+            return result?.Details;
         }
     }
 }

@@ -78,8 +78,7 @@ public abstract class BaseBackgroundService<T> : BackgroundService where T : cla
                 // never shared between runs.
                 using (var scope = _scopeFactory.CreateScope())
                 {
-                    var loggerGeneric = scope.ServiceProvider.GetRequiredService(_loggerType);
-                    ILogger logger = (ILogger)loggerGeneric;
+                    ILogger logger = (ILogger)scope.ServiceProvider.GetRequiredService(_loggerType);
                     try
                     {
                         BackgroundServiceMessages.BackgroundServiceIsRunning(logger, _serviceName, DateTimeOffset.Now);
@@ -152,8 +151,7 @@ public abstract class BaseBackgroundService : BackgroundService
         {
             using (var scope = _scopeFactory.CreateScope())
             {
-                var loggerGeneric = scope.ServiceProvider.GetRequiredService(_loggerType);
-                ILogger logger = (ILogger)loggerGeneric;
+                ILogger logger = (ILogger)scope.ServiceProvider.GetRequiredService(_loggerType);
                 try
                 {
                     BackgroundServiceMessages.BackgroundServiceIsRunning(logger, _serviceName, DateTimeOffset.Now);

@@ -170,7 +170,7 @@ public static class ServiceCollectionExtensions
     /// Добавляет маппинг HTTP-метрик для платформы.
     /// </summary>
     /// <param name="app">Микросервисное приложение.</param>
-    public static void UsePlatformHttpMetrics(this WebApplication app) => app.UseMiddleware<PlatformHttpMetricsMiddleware>(Array.Empty<object>());
+    public static void UsePlatformHttpMetrics(this WebApplication app) => app.UseMiddleware<PlatformHttpMetricsMiddleware>();
     /// <summary>
     /// Конфигурирует Swagger OpenAPI с поддержкой Bearer и, опционально, Basic аутентификацией.
     /// </summary>
@@ -572,7 +572,7 @@ public static class ServiceCollectionExtensions
         services.TryAddSingleton(_ => new System.Diagnostics.Metrics.Meter(appName));
         services.RegisterPlatformMetrics<IPlatformHttpMetricsService, PlatformHttpMetricsService>();
 
-        ApplicationServiceNames serviceNameInfo = telmeRex.ServicePlatform.Utils.ApplicationServiceName.FromEntryAssembly();
+        ApplicationServiceNames serviceNameInfo = ApplicationServiceName.FromEntryAssembly();
         Log.Logger.Information("ServiceNamesInfo: {ServiceNames}", serviceNameInfo);
         string endpoint = configuration["OpenTelemetry:Otlp:Endpoint"] ?? throw new ArgumentException("OpenTelemetry:Otlp:Endpoint config is missing");
         // The environment is read straight from the process environment, not from IConfiguration.

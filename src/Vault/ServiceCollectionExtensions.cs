@@ -106,7 +106,6 @@ public static class ServiceCollectionExtensions
             }
         }
 
-        var configuration = newConfigBuilder.Build();
-        return configuration;
+        return newConfigBuilder.Build();
     }
 }

@@ -107,7 +107,6 @@ namespace telmeRex.ServicePlatform.Worker
             {
                 await scope.DisposeAsync();
             }
-            return;
         }
         /// <summary>
         /// Returns false when stoppingToken cancels the wait, telling the loop to exit; other
@@ -123,10 +122,6 @@ namespace telmeRex.ServicePlatform.Worker
             {
                 _logger.LogInformation($"Process was stopped by {nameof(stoppingToken)} at: {{time}}", DateTimeOffset.Now);
                 return false;
-            }
-            catch (Exception)
-            {
-                throw;
             }
             return true;
         }

@@ -10,7 +10,6 @@ namespace Microsoft.AspNetCore.Mvc;
 /// </summary>
 public abstract class PlatformControllerBase : ControllerBase
 {
-    #region 
     /// <summary>
     /// NonAction keeps routing from exposing these protected helpers as endpoints.
     /// </summary>
@@ -52,5 +51,4 @@ public abstract class PlatformControllerBase : ControllerBase
     [NonAction]
     private ObjectResult ExtendedErrorResult(int statusCode, string? extendedCode, string? message = default) => 
         StatusCode(statusCode, new Result(message: message, extendedCode: extendedCode, statusCode: statusCode));
-    #endregion
 }

@@ -3,7 +3,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using telmeRex.ServicePlatform.Notifications.Slack.Models;
 using Newtonsoft.Json;
-using static System.Net.HttpStatusCode;
 
 namespace telmeRex.ServicePlatform.Notifications.Slack.Service;
 
@@ -40,8 +39,7 @@ public class SlackNotificartionService : ISlackNotificartionSender
             using (response)
             {
                 response.EnsureSuccessStatusCode();
-                var responseContent = await response.Content.ReadAsStringAsync();
-                return responseContent;
+                return await response.Content.ReadAsStringAsync();
             }
         }
         catch (Exception e)
